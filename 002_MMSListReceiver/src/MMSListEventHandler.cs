@@ -1,9 +1,6 @@
 using System.Diagnostics;  
 using System.Security.Permissions;  
 using Microsoft.SharePoint;  
-using Microsoft.SharePoint.Security;  
-using Microsoft.SharePoint.Utilities;  
-using Microsoft.SharePoint.Workflow;  
   
 namespace MMSListReceiver  
 {  
