@@ -43,9 +43,9 @@ namespace MonitorListReceiver
 
             try
             {
-                // Connects to the first address of this machine, so the monitoring service has to
-                // listen locally on port 9096.
-                IPAddress ip = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0];
+                // Connects to the first address of appSettings' MonitorHost (else of this machine),
+                // where the monitoring service has to listen on port 9096.
+                IPAddress ip = Dns.GetHostEntry(System.Configuration.ConfigurationManager.AppSettings["MonitorHost"] ?? Dns.GetHostName()).AddressList[0];
 
                 clt =
                   new TcpClient(ip.ToString(), 9096);

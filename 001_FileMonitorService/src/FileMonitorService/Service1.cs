@@ -81,7 +81,7 @@ namespace FileMonitorService
 
             try
             {
-                IPAddress localAddr = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0];
+                IPAddress localAddr = Dns.GetHostEntry(ConfigurationManager.AppSettings["MonitorHost"] ?? Dns.GetHostName()).AddressList[0];
                 Console.Write(localAddr);
                 server = new TcpListener(localAddr, 9096);
 
@@ -105,7 +105,6 @@ namespace FileMonitorService
                         // Translate data bytes to a UTF-8 string.
                         data = System.Text.Encoding.UTF8.GetString(bytes, 0, i);
                         Console.WriteLine("Received: {0}", data);
-                        data = data.ToUpper();
                     }
 
                     // Shutdown and end connection
@@ -194,8 +193,8 @@ namespace FileMonitorService
         private string ResolveInMonitorPath(string path)
         {
             string root = Path.GetFullPath(this.monitorPath.Trim('\\') + "\\");
-            if (!root.EndsWith("\\"))
-                root = root + "\\";
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                root = root + Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(path).TrimEnd('\\');
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("Path is outside the monitored folder: " + path);
@@ -288,7 +287,7 @@ namespace FileMonitorService
             string localPath = Path.GetDirectoryName(filePath);
             string tr = localPath.Substring(monitorPath.Length, localPath.Length - monitorPath.Length);
 
-            string filePathSub = tr.Trim('\\').Replace("\\", "/"); ;
+            string filePathSub = tr.Trim('\\', '/').Replace("\\", "/"); ;
             SPListItem newFileInfo = null;
 
             // Formate file path
@@ -320,7 +319,7 @@ namespace FileMonitorService
             string localPath = Path.GetDirectoryName(filePath);
             string tr = localPath.Substring(monitorPath.Length, localPath.Length - monitorPath.Length);
 
-            string filePathSub = tr.Trim('\\').Replace("\\", "/"); ;
+            string filePathSub = tr.Trim('\\', '/').Replace("\\", "/"); ;
             SPListItem newFileInfo = null;
 
             // Formate file path
