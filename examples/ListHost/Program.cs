@@ -1,0 +1,61 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Security;
+using Microsoft.SharePoint;
+using MMSListReceiver;
+using MonitorListReceiver;
+
+namespace ListHost
+{
+    /// <summary>
+    /// Does SharePoint's part for the two list event receivers on the stand-in's list: adds, renames
+    /// or deletes an item and calls the receivers as SharePoint would.
+    /// </summary>
+    public static class Program
+    {
+        static void Main(string[] args)
+        {
+            SPList list = new SPSite(ConfigurationManager.AppSettings["MossSite"]).OpenWeb(ConfigurationManager.AppSettings["MossWeb"])
+                .Lists[ConfigurationManager.AppSettings["MonitorList"]];
+            SPItemEventProperties properties = Run(list, args);
+            Console.WriteLine(properties.Cancel ? properties.ErrorMessage : properties.ListItem["标题"] + " | " + properties.ListItem["MMS"]);
+        }
+
+        /// <summary>Runs "add title", "rename title new-title" or "delete title" on list.</summary>
+        public static SPItemEventProperties Run(SPList list, params string[] args)
+        {
+            var properties = new SPItemEventProperties();
+            if (args[0] == "add")
+            {
+                properties.ListItem = list.Items.Add(Path.GetDirectoryName(list.DefaultView.Url), SPFileSystemObjectType.File, null);
+                properties.ListItem["标题"] = args[1];
+                new MMSListEventHandler().ItemAdding(properties);
+                new MMSListEventHandler().ItemAdded(properties);
+                return properties;
+            }
+            properties.ListItem = list.GetItems(new SPQuery
+            {
+                Query = "<Where><Eq><FieldRef Name='Title' /><Value Type='Text'>" + SecurityElement.Escape(args[1]) + "</Value></Eq></Where>",
+                ViewAttributes = "Scope=\"RecursiveAll\""
+            }).First();
+            if (args[0] == "rename")
+            {
+                new MonitorHandler().ItemUpdating(properties);
+                if (properties.Cancel)
+                    return properties;
+                properties.ListItem["标题"] = args[2];
+                properties.ListItem.Update();
+                new MonitorHandler().ItemUpdated(properties);
+                new MMSListEventHandler().ItemUpdated(properties);
+            }
+            else if (args[0] == "delete")
+            {
+                new MonitorHandler().ItemDeleting(properties);
+                properties.ListItem.Delete();
+            }
+            return properties;
+        }
+    }
+}
