@@ -27,12 +27,14 @@ namespace ListHost
         public static SPItemEventProperties Run(SPList list, params string[] args)
         {
             var properties = new SPItemEventProperties();
+            var mms = new MMSListEventHandler();
+            var monitor = new MonitorHandler();
             if (args[0] == "add")
             {
                 properties.ListItem = list.Items.Add(Path.GetDirectoryName(list.DefaultView.Url), SPFileSystemObjectType.File, null);
                 properties.ListItem["标题"] = args[1];
-                new MMSListEventHandler().ItemAdding(properties);
-                new MMSListEventHandler().ItemAdded(properties);
+                mms.ItemAdding(properties);
+                mms.ItemAdded(properties);
                 return properties;
             }
             properties.ListItem = list.GetItems(new SPQuery
@@ -42,17 +44,17 @@ namespace ListHost
             }).First();
             if (args[0] == "rename")
             {
-                new MonitorHandler().ItemUpdating(properties);
+                monitor.ItemUpdating(properties);
                 if (properties.Cancel)
                     return properties;
                 properties.ListItem["标题"] = args[2];
                 properties.ListItem.Update();
-                new MonitorHandler().ItemUpdated(properties);
-                new MMSListEventHandler().ItemUpdated(properties);
+                monitor.ItemUpdated(properties);
+                mms.ItemUpdated(properties);
             }
             else if (args[0] == "delete")
             {
-                new MonitorHandler().ItemDeleting(properties);
+                monitor.ItemDeleting(properties);
                 properties.ListItem.Delete();
             }
             return properties;
