@@ -32,8 +32,7 @@ namespace FileMonitorService.Tests
                 Directory.Move(Path.Combine(service.Folder, "a.txt"), Path.Combine(service.Folder, "b.txt"));
                 Directory.Move(Path.Combine(service.Folder, "sub"), Path.Combine(service.Folder, "dir"));
                 Wait.Until(() => string.Join(",", service.Items()) == "Lists/Monitor|b.txt|File,Lists/Monitor|dir|Folder", "renamed");
-                Assert.Equal("Lists/Monitor/dir", service.List.GetItems(new Microsoft.SharePoint.SPQuery { Query =
-                    "<Where><Eq><FieldRef Name='Title'/><Value Type='Text'>dir</Value></Eq></Where>" }).Single().Url);
+                Assert.Equal("Lists/Monitor/dir", service.List.Items.Single(i => i.Folder != null).Url);
             }
         }
 
