@@ -120,11 +120,11 @@ namespace Microsoft.SharePoint
                 XElement e = root.Elements("Item").FirstOrDefault(x => (int)x.Attribute("ID") == ID);
                 if (ID == 0)
                 {
-                    ParentList.CheckFolder(root, Dir);
                     int id = (int)root.Attribute("NextId");
                     string name = Name ?? (FileSystemObjectType == SPFileSystemObjectType.Folder ? (string)this["Title"] : id + "_.000");
-                    if (string.IsNullOrEmpty(name) || SPList.Find(root, Dir, name) != null)
-                        throw new InvalidOperationException("An item named '" + name + "' already exists in " + Dir);
+                    if (string.IsNullOrEmpty(name))
+                        throw new InvalidOperationException("An item needs a name");
+                    ParentList.CheckPlace(root, Dir, name);
                     root.SetAttributeValue("NextId", id + 1);
                     ID = id;
                     Name = name;
@@ -168,9 +168,7 @@ namespace Microsoft.SharePoint
             string oldUrl = item.Url;
             item.ParentList.Change(root =>
             {
-                item.ParentList.CheckFolder(root, dir);
-                if (SPList.Find(root, dir, name) != null)
-                    throw new InvalidOperationException("An item named '" + name + "' already exists in " + dir);
+                item.ParentList.CheckPlace(root, dir, name);
                 foreach (XElement e in root.Elements("Item"))
                 {
                     string eDir = (string)e.Attribute("Dir");

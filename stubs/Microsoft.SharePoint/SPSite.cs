@@ -151,21 +151,26 @@ namespace Microsoft.SharePoint
                 || url.StartsWith(folder + "/", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal static XElement Find(XElement root, string dir, string name)
+        private static XElement Find(XElement root, string dir, string name)
         {
             return root.Elements("Item").FirstOrDefault(e =>
                 string.Equals((string)e.Attribute("Dir"), dir, StringComparison.OrdinalIgnoreCase)
                 && string.Equals((string)e.Attribute("Name"), name, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>Throws unless dir is the list's root folder or a folder item of the list.</summary>
-        internal void CheckFolder(XElement root, string dir)
+        /// <summary>
+        /// Throws unless dir is the list's root folder or a folder item of the list, and no item named
+        /// name stands in it.
+        /// </summary>
+        internal void CheckPlace(XElement root, string dir, string name)
         {
             int slash = dir.LastIndexOf('/');
             XElement folder = slash < 0 ? null : Find(root, dir.Substring(0, slash), dir.Substring(slash + 1));
             if (!string.Equals(dir, RootFolder, StringComparison.OrdinalIgnoreCase)
                 && (folder == null || (string)folder.Attribute("Type") != "Folder"))
                 throw new ArgumentException("The folder does not exist: " + dir);
+            if (Find(root, dir, name) != null)
+                throw new InvalidOperationException("An item named '" + name + "' already exists in " + dir);
         }
     }
 }
