@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
@@ -122,20 +123,37 @@ namespace Microsoft.SharePoint
             return url;
         }
 
-        /// <summary>Reads the list file, lets change alter it, and writes it back, all under one lock.</summary>
+        /// <summary>
+        /// Reads the list file, lets change alter it, and writes it back, all under one lock, which
+        /// other processes honour through a lock on the file's ".lock" file.
+        /// </summary>
         internal void Change(Action<XElement> change)
         {
             lock (Gate)
             {
-                XElement root = Load();
-                change(root);
                 Directory.CreateDirectory(web.Folder);
-                string temp = file + "." + Guid.NewGuid().ToString("N");
-                root.Save(temp);
-                if (File.Exists(file))
-                    File.Replace(temp, file, null);
-                else
-                    File.Move(temp, file);
+                using (FileStream gate = new FileStream(file + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+                {
+                    for (DateTime end = DateTime.Now.AddSeconds(10); ; Thread.Sleep(10))
+                    {
+                        try
+                        {
+                            gate.Lock(0, 1);
+                            break;
+                        }
+                        catch (IOException) when (DateTime.Now < end)
+                        {
+                        }
+                    }
+                    XElement root = Load();
+                    change(root);
+                    string temp = file + "." + Guid.NewGuid().ToString("N");
+                    root.Save(temp);
+                    if (File.Exists(file))
+                        File.Replace(temp, file, null);
+                    else
+                        File.Move(temp, file);
+                }
             }
         }
 
