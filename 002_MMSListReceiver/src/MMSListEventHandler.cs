@@ -16,9 +16,11 @@ namespace MMSListReceiver
                 EventLog.CreateEventSource("MMSListReceiver", "MMSListReceiver");
             }
               
-            EventLog log = new EventLog();
-            log.Source = "MMSListReceiver";
-            log.WriteEntry(msg);
+            using (EventLog log = new EventLog())
+            {
+                log.Source = "MMSListReceiver";
+                log.WriteEntry(msg);
+            }
         }
         public override void ItemUpdated(SPItemEventProperties properties)  
         {  
@@ -52,10 +54,11 @@ namespace MMSListReceiver
         public override void ItemAdding(SPItemEventProperties properties)
         {
 
-            WriteLog("adding: " + properties.ListItem["标题"].ToString());
+            // The item does not exist yet: its new values are the AfterProperties, by internal field
+            // name, which SharePoint saves with the item.
+            WriteLog("adding: " + properties.AfterProperties["Title"].ToString());
 
-            properties.ListItem["MMS"] = "mms://media.example/" + System.IO.Path.GetFileName(properties.ListItem["标题"].ToString()) + ", " + System.IO.Path.GetFileName(properties.ListItem["标题"].ToString());
-            properties.ListItem.Update();
+            properties.AfterProperties["MMS"] = "mms://media.example/" + System.IO.Path.GetFileName(properties.AfterProperties["Title"].ToString()) + ", " + System.IO.Path.GetFileName(properties.AfterProperties["Title"].ToString());
             WriteLog("add ok now");
         }
     }  

@@ -22,6 +22,13 @@ namespace MonitorListReceiver
         /// </summary>
         static Hashtable queue = new Hashtable();
 
+        /// <summary>
+        /// When each ID entered the queue; an update that fails or is cancelled after ItemUpdating
+        /// never reaches ItemUpdated, so its entry lapses after 30 seconds
+        /// key = Item ID && value = DateTime (UTC)
+        /// </summary>
+        static Hashtable started = new Hashtable();
+
 
         /// <summary>
         /// Command for operate with filenames
@@ -84,9 +91,11 @@ namespace MonitorListReceiver
                 EventLog.CreateEventSource("MonitorListReceiver", "MonitorListReceiver");
             }
 
-            EventLog el = new EventLog();
-            el.Source = "MonitorListReceiver";
-            el.WriteEntry(msg);
+            using (EventLog el = new EventLog())
+            {
+                el.Source = "MonitorListReceiver";
+                el.WriteEntry(msg);
+            }
 
             return;
         }
@@ -123,17 +132,21 @@ namespace MonitorListReceiver
         public override void ItemUpdating(SPItemEventProperties properties)
         {
             Initial();
-            // The ID stays in the shared table from here until ItemUpdated removes it, so a second
-            // edit of the same item that arrives in between is cancelled. The stored value is the
-            // title before the change.
-            if (!queue.Contains(properties.ListItem.ID))
+            // The ID stays in the shared table from here until ItemUpdated removes it, or for 30
+            // seconds when the update fails and ItemUpdated never comes, so a second edit of the same
+            // item that arrives in between is cancelled. The stored value is the title before the change.
+            lock (queue)
             {
-                queue.Add(properties.ListItem.ID, properties.ListItem["标题"].ToString());
-            }
-            else
-            {
-                properties.Cancel = true;
-                properties.ErrorMessage = "Another one is updating this item now, please try later.";
+                if (!queue.Contains(properties.ListItem.ID) || DateTime.UtcNow - (DateTime)started[properties.ListItem.ID] > TimeSpan.FromSeconds(30))
+                {
+                    queue[properties.ListItem.ID] = properties.ListItem["标题"].ToString();
+                    started[properties.ListItem.ID] = DateTime.UtcNow;
+                }
+                else
+                {
+                    properties.Cancel = true;
+                    properties.ErrorMessage = "Another one is updating this item now, please try later.";
+                }
             }
         }
 
@@ -174,12 +187,12 @@ namespace MonitorListReceiver
                     WriteLog("Invalid file name: from '" + oldName + "' to '" + newName + "'");
                 }
                 // The entry is removed only after a rename attempt, whatever its outcome; if the
-                // ID stayed, every later edit of this item would be cancelled in ItemUpdating.
-                queue.Remove(properties.ListItem.ID);
+                // ID stayed, later edits of this item would be cancelled in ItemUpdating for 30 seconds.
+                lock (queue) queue.Remove(properties.ListItem.ID);
             }
             else
             {
-                queue.Remove(properties.ListItem.ID);
+                lock (queue) queue.Remove(properties.ListItem.ID);
             }
         }
     }

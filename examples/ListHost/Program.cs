@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -31,9 +32,12 @@ namespace ListHost
             var monitor = new MonitorHandler();
             if (args[0] == "add")
             {
-                properties.ListItem = list.Items.Add(Path.GetDirectoryName(list.DefaultView.Url), SPFileSystemObjectType.File, null);
-                properties.ListItem["标题"] = args[1];
+                properties.AfterProperties["Title"] = args[1];
                 mms.ItemAdding(properties);
+                properties.ListItem = list.Items.Add(Path.GetDirectoryName(list.DefaultView.Url), SPFileSystemObjectType.File, null);
+                foreach (DictionaryEntry field in properties.AfterProperties)
+                    properties.ListItem[(string)field.Key] = field.Value;
+                properties.ListItem.Update();
                 mms.ItemAdded(properties);
                 return properties;
             }

@@ -30,7 +30,13 @@ namespace Microsoft.SharePoint
     public class SPItemEventProperties
     {
         public SPListItem ListItem { get; set; }
+        public SPItemEventDataCollection AfterProperties { get; } = new SPItemEventDataCollection();
         public bool Cancel { get; set; }
         public string ErrorMessage { get; set; }
+    }
+
+    /// <summary>An item's new field values, by internal field name; a missing one is null.</summary>
+    public class SPItemEventDataCollection : System.Collections.Hashtable
+    {
     }
 }

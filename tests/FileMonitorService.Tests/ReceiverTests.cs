@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Microsoft.SharePoint;
 using MonitorListReceiver;
 using Xunit;
@@ -83,17 +84,22 @@ namespace FileMonitorService.Tests
         }
 
         [Fact]
-        public void CancelsASecondUpdateOfAnItemBeforeTheFirstEnds()
+        public void CancelsASecondUpdateOfAnItemBeforeTheFirstEndsOrLapses()
         {
             ListHost.Program.Run(list, "add", "a.txt");
             var first = new SPItemEventProperties { ListItem = Item("a.txt") };
             var second = new SPItemEventProperties { ListItem = Item("a.txt") };
+            var third = new SPItemEventProperties { ListItem = Item("a.txt") };
             var handler = new MonitorHandler();
             handler.ItemUpdating(first);
             handler.ItemUpdating(second);
-            handler.ItemUpdated(first);
             Assert.True(second.Cancel);
             Assert.Equal("Another one is updating this item now, please try later.", second.ErrorMessage);
+            // The first update fails, so its ItemUpdated never comes.
+            Thread.Sleep(31000);
+            handler.ItemUpdating(third);
+            handler.ItemUpdated(third);
+            Assert.False(third.Cancel);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.SharePoint;
@@ -63,14 +64,17 @@ namespace FileMonitorService.Tests
             return Directory.Exists(log) && Directory.GetFiles(log, "*.log", SearchOption.AllDirectories).Any(f => File.ReadAllText(f).Contains(text));
         }
 
-        public static void Send(string command)
+        /// <summary>Sends command from the address from; with reset, the connection ends in a reset.</summary>
+        public static void Send(string command, string from = "127.0.0.1", bool reset = false)
         {
             Wait.Until(() =>
             {
-                using (var client = new TcpClient("localhost", 9096))
+                using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
                 {
-                    byte[] bytes = Encoding.UTF8.GetBytes(command);
-                    client.GetStream().Write(bytes, 0, bytes.Length);
+                    client.Bind(new IPEndPoint(IPAddress.Parse(from), 0));
+                    client.Connect(IPAddress.Loopback, 9096);
+                    client.LingerState = new LingerOption(reset, 0);
+                    client.Send(Encoding.UTF8.GetBytes(command));
                 }
                 return true;
             }, "sent " + command);

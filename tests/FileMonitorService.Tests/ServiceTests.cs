@@ -16,8 +16,9 @@ namespace FileMonitorService.Tests
                 Wait.Until(() => service.Items().Length == 1, "folder mirrored");
                 File.WriteAllText(Path.Combine(service.Folder, "a.txt"), "a");
                 File.WriteAllText(Path.Combine(service.Folder, "sub", "b.txt"), "b");
-                Wait.Until(() => service.Items().Length == 3, "files mirrored");
-                Assert.Equal(new[] { "Lists/Monitor/sub|b.txt|File", "Lists/Monitor|a.txt|File", "Lists/Monitor|sub|Folder" }, service.Items());
+                Directory.CreateDirectory(Path.Combine(service.Folder, "sub", "inner"));
+                Wait.Until(() => service.Items().Length == 4, "files mirrored");
+                Assert.Equal(new[] { "Lists/Monitor/sub|b.txt|File", "Lists/Monitor/sub|inner|Folder", "Lists/Monitor|a.txt|File", "Lists/Monitor|sub|Folder" }, service.Items());
             }
         }
 
@@ -58,15 +59,20 @@ namespace FileMonitorService.Tests
             using (var service = new ServiceRun())
             {
                 string sub = Directory.CreateDirectory(Path.Combine(service.Folder, "sub")).FullName;
-                File.WriteAllText(Path.Combine(sub, "a.txt"), "a");
+                string deep = Directory.CreateDirectory(Path.Combine(sub, new string('d', 100), new string('e', 100), new string('f', 100))).FullName;
+                File.WriteAllText(Path.Combine(deep, "a.txt"), "a");
                 File.WriteAllText(Path.Combine(sub, "b.txt"), "b");
                 File.WriteAllText(Path.Combine(service.Home, "outside.txt"), "o");
-                ServiceRun.Send("DEL|sub|a.txt");
+                ServiceRun.Send("DEL|su", reset: true);
+                ServiceRun.Send("DEL|" + deep.Substring(service.Folder.Length + 1) + "|a.txt");
                 ServiceRun.Send("UPDATE|sub|b.txt|c.txt");
+                ServiceRun.Send("DEL|sub|c.txt", "127.0.0.2");
                 ServiceRun.Send("DEL|..|outside.txt");
-                Wait.Until(() => !File.Exists(Path.Combine(sub, "a.txt")), "deleted");
+                Wait.Until(() => !File.Exists(Path.Combine(deep, "a.txt")), "deleted");
                 Wait.Until(() => File.Exists(Path.Combine(sub, "c.txt")) && !File.Exists(Path.Combine(sub, "b.txt")), "renamed");
                 Wait.Until(() => service.Logged("Path is outside the monitored folder"), "refused");
+                Assert.True(service.Logged("Command refused from 127.0.0.2"));
+                Assert.True(File.Exists(Path.Combine(sub, "c.txt")));
                 Assert.True(File.Exists(Path.Combine(service.Home, "outside.txt")));
             }
         }

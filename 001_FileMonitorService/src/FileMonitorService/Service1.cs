@@ -35,9 +35,11 @@ namespace FileMonitorService
                 System.Diagnostics.EventLog.CreateEventSource("MonitorService", "MonitorService");
             }
 
-            System.Diagnostics.EventLog myLog = new EventLog();
-            myLog.Source = "MonitorService";
-            myLog.WriteEntry(msg);
+            using (System.Diagnostics.EventLog myLog = new EventLog())
+            {
+                myLog.Source = "MonitorService";
+                myLog.WriteEntry(msg);
+            }
 
         }//end WriteLog
 
@@ -94,29 +96,37 @@ namespace FileMonitorService
                     TcpClient client = server.AcceptTcpClient();
                     data = null;
 
-                    // Get a stream object for reading and writing
-                    NetworkStream stream = client.GetStream();
-
-                    int i;
-                    // Loop to receive all the data sent by the client.
-                    while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
-                    {
-
-                        // Translate data bytes to a UTF-8 string.
-                        data = System.Text.Encoding.UTF8.GetString(bytes, 0, i);
-                        Console.WriteLine("Received: {0}", data);
-                    }
-
-                    // Shutdown and end connection
-                    client.Close();
-
                     try
                     {
+                        // Get a stream object for reading and writing
+                        NetworkStream stream = client.GetStream();
+                        MemoryStream received = new MemoryStream();
+
+                        int i;
+                        // Loop to receive all the data sent by the client.
+                        while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
+                        {
+                            received.Write(bytes, 0, i);
+                            // Translate the data bytes received so far to a UTF-8 string.
+                            data = System.Text.Encoding.UTF8.GetString(received.ToArray());
+                            Console.WriteLine("Received: {0}", data);
+                        }
+
+                        // Commands are taken only from the SharePoint site's host, where the list's event receivers run.
+                        IPAddress sender = ((IPEndPoint)client.Client.RemoteEndPoint).Address;
+                        if (Array.IndexOf(Dns.GetHostAddresses(new Uri(ConfigurationManager.AppSettings["MossSite"]).Host), sender) < 0)
+                            throw new UnauthorizedAccessException("Command refused from " + sender);
+
                         FileOperating(data);
                     }
                     catch (Exception ex)
                     {
                         WriteLog(ex.Message + ". " + data);
+                    }
+                    finally
+                    {
+                        // Shutdown and end connection
+                        client.Close();
                     }
                 }
             }
@@ -240,8 +250,9 @@ namespace FileMonitorService
                         newFileInfo["标题"] = Path.GetFileName(filePath);
                         newFileInfo.Update();
                     }
-                    catch
+                    catch (Exception msg)
                     {
+                        WriteLog("AddItem: " + filePath + ". " + msg.Message);
                     }
                     return;
                 }
@@ -250,6 +261,8 @@ namespace FileMonitorService
             Console.WriteLine("Begin: Root:" + listRootFolderPath + ".    filePath:" + listFilePath);
 
             if (listFilePath==null) return;
+            // A new folder is added as the last folder of its path.
+            if (Directory.Exists(filePath)) listFilePath = listFilePath + "/" + Path.GetFileName(filePath);
 
             string[] folderList = listFilePath.Split('/');
             string folderName = "";
@@ -410,7 +423,7 @@ namespace FileMonitorService
 
         protected override void OnStop()
         {
-            server.Stop();
+            if (server != null) server.Stop();
             tcpThread.Abort();
             WriteLog("Monitor Stopped successfully.....");
         }
