@@ -156,17 +156,17 @@ namespace FileMonitorService
             if (dataSet[0] == null || dataSet[0].Length == 0)
                 return;
 
-            string monitorPath = this.monitorPath.Trim('\\') + "\\" + dataSet[1].Trim('\\') + "\\";
+            string folderPath = this.monitorPath.Trim('\\') + "\\" + dataSet[1].Trim('\\') + "\\";
             // if dataSet[1] is null 
             if (dataSet[1].Trim('\\') =="")
-                monitorPath = monitorPath.Replace("\\\\", "\\");
+                folderPath = folderPath.Replace("\\\\", "\\");
 
             switch (dataSet[0].ToUpper())
             {
                 case "DEL": // File deleted
                     {
-                        Console.WriteLine("DEL: " + monitorPath + dataSet[2]);
-                        string target = ResolveInMonitorPath(monitorPath + dataSet[2]);
+                        Console.WriteLine("DEL: " + folderPath + dataSet[2]);
+                        string target = ResolveInMonitorPath(folderPath + dataSet[2]);
                         if (File.Exists(target))
                         {
                             File.Delete(target);
@@ -180,10 +180,10 @@ namespace FileMonitorService
                     break;
                 case "UPDATE": // File name changed
                     {
-                        Console.WriteLine("Move File: " + monitorPath + dataSet[2].Trim('\\') + " --> "
-                            + monitorPath + dataSet[3].Trim('\\'));
-                        string source = ResolveInMonitorPath(monitorPath.Trim() + dataSet[2].Trim('\\'));
-                        string destination = ResolveInMonitorPath(monitorPath + dataSet[3].Trim('\\'));
+                        Console.WriteLine("Move File: " + folderPath + dataSet[2].Trim('\\') + " --> "
+                            + folderPath + dataSet[3].Trim('\\'));
+                        string source = ResolveInMonitorPath(folderPath.Trim() + dataSet[2].Trim('\\'));
+                        string destination = ResolveInMonitorPath(folderPath + dataSet[3].Trim('\\'));
                         if (File.Exists(source))
                         {
                             File.Move(source, destination);
@@ -298,9 +298,9 @@ namespace FileMonitorService
         private void AddItem(string filePath, SPList list)
         {
             string localPath = Path.GetDirectoryName(filePath);
-            string tr = localPath.Substring(monitorPath.Length, localPath.Length - monitorPath.Length);
+            string relativeFolder = localPath.Substring(monitorPath.Length, localPath.Length - monitorPath.Length);
 
-            string filePathSub = tr.Trim('\\', '/').Replace("\\", "/"); ;
+            string filePathSub = relativeFolder.Trim('\\', '/').Replace("\\", "/"); ;
             SPListItem newFileInfo = null;
 
             // Formate file path
@@ -330,9 +330,9 @@ namespace FileMonitorService
         private void UpdateItem(string filePath, string newFilePath, SPList list, bool isDeleteOpe)
         {
             string localPath = Path.GetDirectoryName(filePath);
-            string tr = localPath.Substring(monitorPath.Length, localPath.Length - monitorPath.Length);
+            string relativeFolder = localPath.Substring(monitorPath.Length, localPath.Length - monitorPath.Length);
 
-            string filePathSub = tr.Trim('\\', '/').Replace("\\", "/"); ;
+            string filePathSub = relativeFolder.Trim('\\', '/').Replace("\\", "/"); ;
             SPListItem newFileInfo = null;
 
             // Formate file path
