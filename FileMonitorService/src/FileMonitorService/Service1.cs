@@ -300,7 +300,7 @@ namespace FileMonitorService
             string localPath = Path.GetDirectoryName(filePath);
             string relativeFolder = localPath.Substring(monitorPath.Length, localPath.Length - monitorPath.Length);
 
-            string filePathSub = relativeFolder.Trim('\\', '/').Replace("\\", "/"); ;
+            string filePathSub = relativeFolder.Trim('\\', '/').Replace("\\", "/");
             SPListItem newFileInfo = null;
 
             // Formate file path
@@ -332,7 +332,7 @@ namespace FileMonitorService
             string localPath = Path.GetDirectoryName(filePath);
             string relativeFolder = localPath.Substring(monitorPath.Length, localPath.Length - monitorPath.Length);
 
-            string filePathSub = relativeFolder.Trim('\\', '/').Replace("\\", "/"); ;
+            string filePathSub = relativeFolder.Trim('\\', '/').Replace("\\", "/");
             SPListItem newFileInfo = null;
 
             // Formate file path
@@ -341,7 +341,7 @@ namespace FileMonitorService
 
             // Get checked item
             SPListItemCollection items = null;
-            GetItems(list, Path.GetFileName(filePath).ToString(), ref items);
+            GetItems(list, Path.GetFileName(filePath), ref items);
 
             // Catch tag and update in SharePoint.
             foreach (SPListItem item in items)
