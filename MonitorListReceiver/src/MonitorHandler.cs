@@ -56,11 +56,11 @@ namespace MonitorListReceiver
 
                 clt =
                   new TcpClient(ip.ToString(), 9096);
-                NetworkStream sr = clt.GetStream();
+                NetworkStream stream = clt.GetStream();
 
                 byte[] b = Encoding.UTF8.GetBytes(
                           cmd + "|" + param);
-                sr.Write(b, 0, b.Length);
+                stream.Write(b, 0, b.Length);
             }
             catch (Exception ex)
             {
